@@ -1,0 +1,15 @@
+using System.Windows;
+
+namespace LockAndLoad
+{
+    /// <summary>
+    /// Interaction logic for WindowAbout.xaml
+    /// </summary>
+    public partial class WindowAbout : Window
+    {
+        public WindowAbout()
+        {
+            InitializeComponent();
+        }
+    }
+}
