@@ -10,6 +10,7 @@ namespace LockAndLoad
         public WindowAbout()
         {
             InitializeComponent();
+            this.ProgramNameText.Text = Properties.Resources.ProgramName;
         }
     }
 }
