@@ -86,19 +86,17 @@ namespace LockAndExecute
             menu.MenuItems.Add(new MenuItem("-"));
 
             MenuItem itemPause = new MenuItem();
-            this.PauseMenuItemIndex = itemCounter;
             itemPause.Index = itemCounter++;
             itemPause.Text = "&Pause";
             itemPause.Click += new EventHandler(this.menuItemPause_Click);
-            menu.MenuItems.Add(itemPause);
+            this.PauseMenuItemIndex = menu.MenuItems.Add(itemPause);
 
             MenuItem itemResume = new MenuItem();
-            this.ResumeMenuItemIndex = itemCounter;
             itemResume.Index = itemCounter++;
             itemResume.Text = "&Resume";
             itemResume.Click += new EventHandler(this.menuItemResume_Click);
             itemResume.Enabled = false;
-            menu.MenuItems.Add(itemResume);
+            this.ResumeMenuItemIndex = menu.MenuItems.Add(itemResume);
 
             menu.MenuItems.Add(new MenuItem("-"));
 
