@@ -70,7 +70,7 @@ namespace LockAndExecute
                 serializer.UnknownAttribute += new XmlAttributeEventHandler(serializer_UnknownAttribute);
                 serializer.UnknownNode += new XmlNodeEventHandler(serializer_UnknownNode);
                 serializer.UnknownElement += new XmlElementEventHandler(serializer_UnknownElement);
-                FileStream fs = new FileStream(GetConfigurationFileName(), FileMode.Open);
+                FileStream fs = new FileStream(GetConfigurationFileName(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 confReader = new XmlTextReader(fs);
                 confReader.XmlResolver = null;
 
@@ -103,7 +103,7 @@ namespace LockAndExecute
                 {
                     SetupConfigurationDirectory();
                     XmlSerializer serializer = new XmlSerializer(typeof(ConfigurationManager));
-                    FileStream file = new FileStream(GetConfigurationFileName(), FileMode.OpenOrCreate);
+                    FileStream file = new FileStream(GetConfigurationFileName(), FileMode.Create);
                     xmlWriter = new XmlTextWriter(file, Encoding.UTF8);
                     xmlWriter.Formatting = System.Xml.Formatting.Indented;
                     xmlWriter.Indentation = 4;
