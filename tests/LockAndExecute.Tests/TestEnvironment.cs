@@ -23,18 +23,18 @@ namespace LockAndExecute.Tests
             return folder;
         }
 
-        public static XElement Shell(SessionSwitchReason trigger, string command, bool waitToFinish = true)
+        public static XElement Shell(SessionSwitchReason trigger, string command)
         {
-            return Executable("/bin/sh", "-c \"" + command + "\"", trigger, waitToFinish);
+            return Executable("/bin/sh", "-c \"" + command + "\"", trigger);
         }
 
-        public static XElement Executable(string fileName, string arguments, SessionSwitchReason trigger, bool waitToFinish = true)
+        public static XElement Executable(string fileName, string arguments, SessionSwitchReason trigger)
         {
             return new XElement("Executable",
                 new XAttribute("FileName", fileName),
                 new XAttribute("Arguments", arguments),
                 new XAttribute("Trigger", trigger),
-                new XAttribute("WaitToFinish", waitToFinish ? "true" : "false"));
+                new XAttribute("WaitToFinish", "true"));
         }
 
         public static void WriteConfiguration(params XElement[] executables)
