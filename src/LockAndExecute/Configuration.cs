@@ -83,6 +83,12 @@ namespace LockAndExecute
             }
             catch (Exception)
             {
+                // Only a missing file gets the default: a file that can't be read is the user's and is kept
+                if (File.Exists(GetConfigurationFileName()))
+                {
+                    throw;
+                }
+
                 return CreateDefaultConfiguration();
             }
             finally

@@ -22,28 +22,26 @@ namespace LockAndExecute.Tests
             Assert.Equal(0, config.GetExecutionItemsCount());
             Assert.True(config.InteractiveMode);
             Assert.Equal(Path.Combine(ConfigurationManager.GetConfigurationFolder(), "logging.xml"), config.LoggingPath);
+
+            // The next start reads the default file instead of writing it again.
+            DateTime written = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(ConfigurationManager.GetConfigurationFileName(), written);
+            ConfigurationManager.Load();
+            Assert.Equal(written, File.GetLastWriteTimeUtc(ConfigurationManager.GetConfigurationFileName()));
         }
 
         [Fact]
-        public void BrokenConfigurationIsReplacedByTheDefault()
+        public void ConfigurationThatCannotBeReadIsKeptAndItsErrorRaised()
         {
             UseFreshFolder();
             ConfigurationManager.SetupConfigurationDirectory();
             string fileName = ConfigurationManager.GetConfigurationFileName();
-            File.WriteAllText(fileName, "<oops>" + new string('x', 5100) + "</oops>");
+            string broken = "<ConfigurationManager><InteractiveMode>yes</InteractiveMode></ConfigurationManager>";
+            File.WriteAllText(fileName, broken);
 
-            ConfigurationManager config = ConfigurationManager.Load();
+            Assert.ThrowsAny<Exception>(() => ConfigurationManager.Load());
 
-            Assert.Equal(0, config.GetExecutionItemsCount());
-            string text = File.ReadAllText(fileName);
-            Assert.DoesNotContain("oops", text);
-            Assert.EndsWith("</ConfigurationManager>", text.TrimEnd());
-
-            // A second Load reads the default file instead of writing it again.
-            DateTime written = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            File.SetLastWriteTimeUtc(fileName, written);
-            ConfigurationManager.Load();
-            Assert.Equal(written, File.GetLastWriteTimeUtc(fileName));
+            Assert.Equal(broken, File.ReadAllText(fileName));
         }
 
         [Fact]

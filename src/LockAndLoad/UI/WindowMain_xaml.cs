@@ -45,7 +45,7 @@ namespace LockAndExecute
             this.SwitchDetector = new SessionSwitchDetector(this.ConfigManager);  // YOU MUST REGISTER STATIC EVENTS/CLASSES BEFORE THIS IS INSTANTIATED
             this.SwitchDetector.StartThread();
 
-            GC.KeepAlive(mtx); // NOTE: This mutex is closed automatically by the OS when the process closes
+            this.InstanceMutex = mtx; // Held for the life of the window. NOTE: This mutex is closed automatically by the OS when the process closes
         }
 
         ~WindowMain()
@@ -145,6 +145,7 @@ namespace LockAndExecute
 
         private ConfigurationManager ConfigManager { get; set; }
         private SessionSwitchDetector SwitchDetector { get; set; }
+        private Mutex InstanceMutex { get; set; }
         private System.Windows.Forms.NotifyIcon NotificationIcon {set; get;}
 
         private int PauseMenuItemIndex { get; set; }
