@@ -24,8 +24,8 @@ namespace LockAndExecute
         public WindowMain()
         {
             // Can only run one instance of Lock and Load at a time, sorry - 1
-            String myGuid = "belvera.net+++LockAndLoadMutex";
-            Mutex mtx = new Mutex(false, @"Local\" + myGuid, out bool createdNew);
+            String mutexName = "belvera.net+++LockAndLoadMutex";
+            Mutex mtx = new Mutex(false, @"Local\" + mutexName, out bool createdNew);
 
             if (!createdNew)
             {
