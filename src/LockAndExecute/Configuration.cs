@@ -173,7 +173,6 @@ namespace LockAndExecute
 
         private static void serializer_UnknownAttribute(object sender, XmlAttributeEventArgs e)
         {
-            XmlAttribute attr = e.Attr;
         }
 
         private static void serializer_UnknownElement(object sender, XmlElementEventArgs e)

@@ -98,7 +98,7 @@ namespace LockAndExecute
 
                     ReplacementMap = new Dictionary<string, Func<string, string>>()
                     {
-                        {"trigger", (option) => ((SessionSwitchReason)CurrentTask.Trigger).ToString()},
+                        {"trigger", (option) => CurrentTask.Trigger.ToString()},
                         {"user", (option) => WindowsIdentity.GetCurrent().Name},
                         {"date", (option) => DateTime.Now.ToString(option)}
                     };
@@ -113,7 +113,7 @@ namespace LockAndExecute
                     string key =  match.Groups[ArgumentParams.Key].Value;
                     if (key.Length == 0)
                     {
-                        return match.Value.ToString();
+                        return match.Value;
                     }
 
                     string options = match.Groups[ArgumentParams.Options].Value;
@@ -124,7 +124,7 @@ namespace LockAndExecute
                         return op(options);
                     }
                         
-                    return match.Value.ToString();
+                    return match.Value;
                 }
 
                 public string ExpandedArgumentList { get; set; }
