@@ -149,7 +149,7 @@ namespace LockAndExecute
                 PauseThreadEvent = new AutoResetEvent(false);
                 ResumeThreadEvent = new AutoResetEvent(false);
 
-		        m_eventArray = new WaitHandle [5];
+		        m_eventArray = new WaitHandle [(int)EventIndex.kNumEvents];
         		
                 m_eventArray[(int)EventIndex.kStartEventIndex] = StartThreadEvent;
                 m_eventArray[(int)EventIndex.kReloadDataEventIndex] = ReloadDataEvent;
